@@ -56,5 +56,25 @@ namespace Tests
             File.WriteAllBytes(path, image);
             return path;
         }
+
+        public const string ControllerId = "0x8086_0x1234";
+        public const string SdkVersion = "1.2.3.4";
+
+        /// <summary>
+        /// Writes a WMI repository for the stand-in: ThunderboltService stopped, one TbtSWDetails
+        /// and one controller whose flash holds nvm.
+        /// </summary>
+        public static string WriteRepository(byte[] nvm)
+        {
+            string repository = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            string thunderbolt = Path.Combine(repository, "root/Intel/Thunderbolt");
+            Directory.CreateDirectory(Path.Combine(repository, "root/cimv2/Win32_Service"));
+            Directory.CreateDirectory(Path.Combine(thunderbolt, "TbtSWDetails"));
+            Directory.CreateDirectory(Path.Combine(thunderbolt, "SdkTbtController"));
+            File.WriteAllText(Path.Combine(repository, "root/cimv2/Win32_Service/ThunderboltService"), "Stopped");
+            File.WriteAllText(Path.Combine(thunderbolt, "TbtSWDetails", SdkVersion), "");
+            File.WriteAllBytes(Path.Combine(thunderbolt, "SdkTbtController", ControllerId), nvm);
+            return repository;
+        }
     }
 }
