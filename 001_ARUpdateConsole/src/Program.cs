@@ -120,6 +120,8 @@ namespace AR_Update_Console
                     return 11;
                 }
 
+                PowerOnAR();
+
                 Process process_enum = new Process();
                 process_enum.StartInfo.FileName = "cmd.exe";
                 process_enum.StartInfo.Arguments = "/c .\\FwUpdateCmd enumcontrollers";
@@ -205,7 +207,7 @@ namespace AR_Update_Console
 
                     if (i == 25)
                     {
-                        if (process_fwupdate.ExitCode == 0)
+                        if (process_fwupdate.HasExited && process_fwupdate.ExitCode == 0)
                         {
                             Console.Clear();
                             Console.WriteLine("Update FW Complete!!");
