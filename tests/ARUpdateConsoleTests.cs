@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -8,8 +9,10 @@ namespace Tests
 {
     /// <summary>
     /// AR_Update_Console on the stand-ins. It writes NvmVer.txt in its own folder, so these tests
-    /// stay in one class, which xunit runs one test at a time.
+    /// stay in one class, which xunit runs one test at a time. Its taskkill ends every FwUpdateCmd,
+    /// so FwUpdateCmd's tests share its collection.
     /// </summary>
+    [Collection("FwUpdateCmd")]
     public class ARUpdateConsoleTests
     {
         private static readonly string Exe = Path.Combine(Programs.Output("001_ARUpdateConsole/src"), "AR_Update_Console.exe");
@@ -94,6 +97,19 @@ namespace Tests
             Assert.Equal(1, run.ExitCode);
             Assert.DoesNotContain("Update FW Complete!!", run.Output);
             Assert.Equal(4, File.ReadAllBytes(Path.Combine(repository, "root/Intel/Thunderbolt/SdkTbtController", Images.ControllerId))[0x0A]);
+        }
+
+        [Fact]
+        public void UpdaterStillRunningAfterTheProgressStepsIsEndedWithCode13()
+        {
+            // The updater waits for ever to open this image, a FIFO that nothing writes.
+            string image = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Process.Start("mkfifo", image).WaitForExit();
+
+            var run = Run(Images.WriteRepository(Images.Nvm(Images.Build(4))), "8269103c 5 " + image);
+
+            Assert.Equal(13, run.ExitCode);
+            Assert.Contains("Installation Fail with errorcode 13", run.Output);
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection("FwUpdateCmd")]
     public class FwUpdateCmdTests
     {
         private static readonly string Exe = Path.Combine(Programs.Output("003_ThunderboltFWLdr/FwUpdateCmd"), "FwUpdateCmd.exe");

@@ -96,7 +96,7 @@ namespace AR_Update_Console
                 // containing both "Intel" and "Graphics".
                 SSID_Match = (Match_SSID.ExitCode != 0 ? 0 : 1) != 0;
 
-                OSVersion = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion", true).GetValue("ProductName").ToString();
+                OSVersion = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion").GetValue("ProductName").ToString();
                 // This keeps the second word of ProductName, so "Windows 10 Pro" gives "10". If no
                 // space follows that word, Substring throws, and the catch returns 2.
                 OSVersion = OSVersion.Substring(OSVersion.IndexOf(" ") + 1);
