@@ -97,9 +97,9 @@ namespace ThunderboltFWLdr
 
                 ManagementBaseObject outParams = _MO.InvokeMethod("ReadFirmware", inParams, null);
 
-                // Only the status of the last chunk is kept, so an earlier failed read is not
-                // reported if a later one succeeds.
+                // The first failed chunk ends the read, so its status is the one reported.
                 result = (UInt32)outParams.GetPropertyValue("ReturnValue");
+                if (result != 0) break;
                 tempBuffer.AddRange((Byte[])outParams.GetPropertyValue("data"));
             }
 
@@ -254,13 +254,15 @@ namespace ThunderboltFWLdr
 
         public static bool StartService()
         {
-            // The controller is looked up once and cached; GetServiceController throws rather than
-            // returning null when the service is missing.
+            // The controller is looked up once and cached, and its status is refreshed on each
+            // call; GetServiceController throws rather than returning null when the service is
+            // missing.
             if (serviceController == null)
             {
                 serviceController = GetServiceController();
 
             }
+            serviceController.Refresh();
             //try to access the serviceController it is possible that 
             // it was removed thus we would throw an exception
             if (serviceController != null && serviceController.Status == ServiceControllerStatus.Running)
@@ -350,10 +352,9 @@ namespace ThunderboltFWLdr
                 PDVersion = stringContent.Substring(reMatch.Index + reMatch.Length, 10);
             }
             // Leading zeros are dropped, but a leading zero before the dot is put back, so "00.12"
-            // becomes "0.12". A version made only of zeros leaves an empty string and indexing it
-            // throws.
+            // becomes "0.12", and a version made only of zeros becomes "0".
             PDVersion = PDVersion.TrimStart('0');
-            if (PDVersion[0] == '.') PDVersion = "0" + PDVersion;
+            if (PDVersion.Length == 0 || PDVersion[0] == '.') PDVersion = "0" + PDVersion;
             return PDVersion;
         } 
         #endregion PD VERSION

@@ -24,12 +24,24 @@ namespace System.ServiceProcess
 
         public string ServiceName { get; private set; }
 
+        private ServiceControllerStatus? _status;
+
+        // As on Windows, the status is read once and kept until Refresh.
         public ServiceControllerStatus Status
         {
             get
             {
-                return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), File.ReadAllText(StatusFile).Trim());
+                if (_status == null)
+                {
+                    _status = (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), File.ReadAllText(StatusFile).Trim());
+                }
+                return _status.Value;
             }
+        }
+
+        public void Refresh()
+        {
+            _status = null;
         }
 
         private string StatusFile
@@ -60,6 +72,7 @@ namespace System.ServiceProcess
             var waited = Stopwatch.StartNew();
             while (Status != desiredStatus)
             {
+                Refresh();
                 if (waited.Elapsed > timeout)
                 {
                     throw new TimeoutException("Time out has expired and the operation has not been completed.");
