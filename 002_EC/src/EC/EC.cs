@@ -228,13 +228,12 @@ namespace EC
             int mH1 = 0;
             int mH2 = 0;
             // The raw value is in tenths of a kelvin, so 2731 is taken off to get tenths of a
-            // degree Celsius. mData is unsigned, so a reading below 2731 wraps to a large positive
-            // value instead of going negative.
-            mData -= 2731;
-            // Example: 2981 becomes 250, giving "25.0".
-            mH1 = mData / 10;
-            mH2 = mData % 10;
-            return mH1.ToString() + "." + mH2.ToString();
+            // degree Celsius; a reading below 2731 is below 0 degrees and keeps its sign.
+            int mTemp = mData - 2731;
+            // Example: 2981 becomes 250, giving "25.0", and 2726 becomes -5, giving "-0.5".
+            mH1 = Math.Abs(mTemp) / 10;
+            mH2 = Math.Abs(mTemp) % 10;
+            return (mTemp < 0 ? "-" : "") + mH1.ToString() + "." + mH2.ToString();
         }
 
         /// <summary>
