@@ -72,7 +72,7 @@ namespace AR_Update_Console
                 || !args[0].All(Char.IsLetterOrDigit) || args[2].Contains("\""))
             {
                 Console.WriteLine();
-                Console.WriteLine("Thunderbolt firmware flash tool Ver. " + FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).FileVersion.ToString());
+                Console.WriteLine("Thunderbolt firmware flash tool Ver. " + FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion);
                 Console.WriteLine();
                 Console.WriteLine(" Usage:AR_Update_Console.exe [SSID] [NvmVersion] [ROM file name]");
                 Console.WriteLine("    ex:AR_Update_Console.exe 8269103c 5 AR.bin");
@@ -94,7 +94,7 @@ namespace AR_Update_Console
 
                 // The exit code is 0 only when the devcon and find pipeline matched a line
                 // containing both "Intel" and "Graphics".
-                SSID_Match = (Match_SSID.ExitCode != 0 ? 0 : 1) != 0;
+                SSID_Match = Match_SSID.ExitCode == 0;
 
                 OSVersion = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion").GetValue("ProductName").ToString();
                 // This keeps the second word of ProductName, so "Windows 10 Pro" gives "10". If no
@@ -102,7 +102,7 @@ namespace AR_Update_Console
                 OSVersion = OSVersion.Substring(OSVersion.IndexOf(" ") + 1);
                 OSVersion = OSVersion.Substring(0, OSVersion.IndexOf(" "));
 
-                OS_Match = (OSVersion == "10" ? 1 : 0) != 0;
+                OS_Match = OSVersion == "10";
 
                 if (!SSID_Match)
                 {
@@ -245,7 +245,7 @@ namespace AR_Update_Console
             }
             catch (Exception exception)
             {
-                Console.WriteLine(exception.Message.ToString());
+                Console.WriteLine(exception.Message);
                 return 2;
             }
 
