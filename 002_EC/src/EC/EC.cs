@@ -247,7 +247,6 @@ namespace EC
             int CmdData = 0;
             string RetString = "";
             int Index = 0;
-            byte m_i;
             Chip = ECdll.Lib.rdECChip();
             // The returned length sets how many bytes are read; a length of zero returns an empty
             // string but still runs the release write below.
@@ -256,10 +255,9 @@ namespace EC
             // OverflowException if that sum passes 255.
             for (Index = 0; Index < CmdData; Index++)
             {
-                m_i = Chip;
                 // Chips not listed here add no characters, so for them the result is an empty
                 // string.
-                switch (m_i)
+                switch (Chip)
                 {
                     case ECdll.Chip.NPCE791:
                     case ECdll.Chip.NPCE885:
@@ -284,14 +282,14 @@ namespace EC
                 case ECdll.Chip.NPCE791:
                 case ECdll.Chip.NPCE885:
                     {
-                        ECdll.Lib.wrECRAM((byte)ECRAM.SMS_PRO, 0x00);
+                        ECdll.Lib.wrECRAM(ECRAM.SMS_PRO, 0x00);
                     }
                     break;
                 case ECdll.Chip.NPCE781:
                 case ECdll.Chip.NPCE985:
                 case ECdll.Chip.ITE8587:
                     {
-                        ECdll.Lib.wrSMBRAM((byte)smbram.SMB_PRO, 0x00);
+                        ECdll.Lib.wrSMBRAM(smbram.SMB_PRO, 0x00);
                     }
                     break;
             }

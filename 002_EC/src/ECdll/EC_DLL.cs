@@ -441,31 +441,28 @@ namespace ECdll
         public static string GetECString(byte ECId)
         {
             string RetString = " ";
-            byte m_i;
-            m_i = ECId;
-            switch (m_i)
+            switch (ECId)
             {
-                // The case labels are literal values and must be kept in step with the Chip
-                // constants; ENE3930 (0x40) has no case, so it falls to the numeric default.
-                case 0x00://WPCE775:
+                // ENE3930 (0x40) has no case, so it falls to the numeric default.
+                case Chip.WPCE775:
                     RetString += "WPCE775";
                     break;
-                case 0x01://NPCE781:
+                case Chip.NPCE781:
                     RetString += "NPCE781";
                     break;
-                case 0x02://NPCE791:
+                case Chip.NPCE791:
                     RetString += "NPCE791";
                     break;
-                case 0x03://NPCE885:
+                case Chip.NPCE885:
                     RetString += "NPCE885";
                     break;
-                case 0x10://NPCE985:
+                case Chip.NPCE985:
                     RetString += "NPCE985";
                     break;
-                case 0x80://NPCE985L:
+                case Chip.NPCE985L:
                     RetString += "NPCE985L";
                     break;
-                case 0x20://ITE8587:
+                case Chip.ITE8587:
                     RetString += "ITE8587";
                     break;
                 default:
