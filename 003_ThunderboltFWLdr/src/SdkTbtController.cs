@@ -301,7 +301,7 @@ namespace ThunderboltFWLdr
         public static bool IsServiceExists()
         {
             ServiceController[] services = ServiceController.GetServices();
-            ServiceController tbtService = services.FirstOrDefault<ServiceController>(s => s.ServiceName == SERVICE_NAME);
+            ServiceController tbtService = services.FirstOrDefault(s => s.ServiceName == SERVICE_NAME);
             if (tbtService == null)
                 return false;
             return true;
