@@ -6,7 +6,7 @@ using System.Text;
 namespace Tests
 {
     /// <summary>
-    /// Builds Thunderbolt NVM images as ../shared/design.md lays them out, with the digital section
+    /// Builds Thunderbolt NVM images in the format that Cyralio reads, with the digital section
     /// away from the start of the file so that a pointer read from the wrong base shows.
     /// </summary>
     internal static class Images
